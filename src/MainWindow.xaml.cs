@@ -190,7 +190,7 @@ namespace JaldeTec
                 }
                 try
                 {
-                    if (searchSettings.searchType == 0)
+                    if (searchSettings.searchType == 0 || searchSettings.searchType == 2)
                     {
                         socketSnd.SendTo(sendBytes, sendBytes.Length, SocketFlags.None, ipEndPoint);
                     }
@@ -222,7 +222,7 @@ namespace JaldeTec
                     }));
                     try
                     {
-                        if (searchSettings.searchType == 0)
+                        if (searchSettings.searchType == 0 || searchSettings.searchType == 2)
                         {
                             if (socketSnd.Available > 0)
                             {
@@ -395,7 +395,7 @@ namespace JaldeTec
             string tcp_host;
             int tcp_port;
 
-            if (searchSettings.searchType == 0)
+            if (searchSettings.searchType == 0 || searchSettings.searchType == 2)
             {
                 Socket socketSndudp = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                 socketSndudp.EnableBroadcast = true;
@@ -572,7 +572,7 @@ namespace JaldeTec
         {
             string tcp_host;
             int tcp_port;
-            if (searchSettings.searchType == 0)
+            if (searchSettings.searchType == 0 || searchSettings.searchType == 2)
             {
                 Socket socketSndudp = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                 socketSndudp.EnableBroadcast = true;
