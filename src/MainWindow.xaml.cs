@@ -699,7 +699,7 @@ namespace JaldeTec
                 {
                     if (tbSearchPassword.Text == "")
                     {
-                        sendString += "SP\r\n";
+                        sendString += "SP \r\n";
                     }
                     else
                     {
@@ -713,7 +713,7 @@ namespace JaldeTec
                 {
                     if (pbSearchPassword.Password == "")
                     {
-                        sendString += "SP\r\n";
+                        sendString += "SP \r\n";
                     }
                     else
                     {
