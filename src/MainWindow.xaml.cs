@@ -603,10 +603,7 @@ namespace JaldeTec
             }
             else
             {
-                if (socketSnd == null)
-                {
-                    socketSnd = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                }
+                socketSnd = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
                 tcp_host = searchSettings.searchHost;
                 tcp_port = int.Parse(searchSettings.searchPort);
