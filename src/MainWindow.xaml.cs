@@ -320,7 +320,8 @@ namespace JaldeTec
                 }
                 catch
                 {
-
+                    MessageBox.Show("Verbindung konnte innerhalb des Zeitlimits nicht hergestellt werden. Gegenstelle nicht erreichbar.", "Verbindungsfehler");
+                    return;
                 }
             }
             try
@@ -401,6 +402,7 @@ namespace JaldeTec
                 socketSndudp.EnableBroadcast = true;
                 socketSndudp.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
                 socketSndudp.Bind(new IPEndPoint(searchSettings.nwAdapter, 0));
+                socketSndudp.ReceiveTimeout = 4000;
 
                 string[] mac_udp = editDevice.macAdresse.Split(":");
 
@@ -415,7 +417,18 @@ namespace JaldeTec
 
                 byte[] recvBytes = new byte[1024];
 
-                int bytes = socketSndudp.ReceiveFrom(recvBytes, 0, recvBytes.Length, 0, ref remoteEndPoint);
+                int bytes;
+                try
+                {
+                    bytes = socketSndudp.ReceiveFrom(recvBytes, 0, recvBytes.Length, 0, ref remoteEndPoint);
+                }
+                catch (SocketException)
+                {
+                    MessageBox.Show("Gegenstelle sendet keine Antwort. (Möglicherweiße blockiert WMIPComm die Verbindung)", "Verbindungsfehler");
+                    uploadText.Visibility = Visibility.Hidden;
+                    uploadProgressbar.Visibility = Visibility.Hidden;
+                    return;
+                }
 
                 String[] parameters = Encoding.ASCII.GetString(recvBytes, 0, bytes).Split(new string[] { "\r\n" }, StringSplitOptions.None);
 
@@ -515,7 +528,7 @@ namespace JaldeTec
             System.Threading.Thread.Sleep(Timeout);
             uploadProgressbar.Value = uploadProgressbar.Maximum;
 
-            if (MessageBox.Show("Update erfolgreich!", "Update", MessageBoxButton.OK) == MessageBoxResult.OK)
+            if (MessageBox.Show(count > 0 ? "Update fehlgeschlagen!" : "Update erfolgreich!", "Update", MessageBoxButton.OK) == MessageBoxResult.OK)
             {
                 socketSndtcpNew.Close();
                 uploadText.Visibility = Visibility.Hidden;
@@ -578,6 +591,7 @@ namespace JaldeTec
                 socketSndudp.EnableBroadcast = true;
                 socketSndudp.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
                 socketSndudp.Bind(new IPEndPoint(searchSettings.nwAdapter, 0));
+                socketSndudp.ReceiveTimeout = 4000;
 
                 string[] mac = editDevice.macAdresse.Split(":");
 
@@ -592,7 +606,18 @@ namespace JaldeTec
 
                 byte[] recvBytes = new byte[1024];
 
-                int bytes = socketSndudp.ReceiveFrom(recvBytes, 0, recvBytes.Length, 0, ref remoteEndPoint);
+                int bytes;
+                try
+                {
+                    bytes = socketSndudp.ReceiveFrom(recvBytes, 0, recvBytes.Length, 0, ref remoteEndPoint);
+                }
+                catch (SocketException)
+                {
+                    MessageBox.Show("Gegenstelle sendet keine Antwort. (Möglicherweiße blockiert WMIPComm die Verbindung)", "Verbindungsfehler");
+                    uploadText.Visibility = Visibility.Hidden;
+                    uploadProgressbar.Visibility = Visibility.Hidden;
+                    return;
+                }
 
                 String[] parameters = Encoding.ASCII.GetString(recvBytes, 0, bytes).Split(new string[] { "\r\n" }, StringSplitOptions.None);
 
@@ -679,7 +704,7 @@ namespace JaldeTec
             socketSnd.Close();
             uploadProgressbar.Value = uploadProgressbar.Maximum;
             
-            if (MessageBox.Show("Update erfolgreich!", "Update", MessageBoxButton.OK) == MessageBoxResult.OK)
+            if (MessageBox.Show(count > 0 ? "Update fehlgeschlagen!" : "Update erfolgreich!", "Update", MessageBoxButton.OK) == MessageBoxResult.OK)
             {
                 uploadText.Visibility = Visibility.Hidden;
                 uploadProgressbar.Visibility = Visibility.Hidden;
@@ -788,8 +813,8 @@ namespace JaldeTec
                 if (editDevice.networkMode != cmbScmNetworkMode.SelectedIndex)
                     sendString += "NM" + cmbScmNetworkMode.SelectedIndex.ToString() + "\r\n";
 
-                if (editDevice.deviceAddress != Convert.ToInt16(tbScmDeviceAddress.Text))
-                    sendString += "DA" + Convert.ToInt16(tbScmDeviceAddress.Text).ToString() + "\r\n";
+                if (Int16.TryParse(tbScmDeviceAddress.Text, out short deviceAddress) && editDevice.deviceAddress != deviceAddress)
+                    sendString += "DA" + deviceAddress.ToString() + "\r\n";
             }
             if (editDevice.model == "CM12-NET")
             {

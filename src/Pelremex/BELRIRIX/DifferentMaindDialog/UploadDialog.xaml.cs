@@ -9,6 +9,7 @@ namespace JaldeTec
     {
         public UploadDialog()
         {
+            InitializeComponent();
         }
     }
 }
