@@ -484,9 +484,8 @@ namespace JaldeTec
                 Console.WriteLine("Connection to cloned endpoint failed");
             }
 
-            byte[] buffer = uploadFile;
             byte[] sendbuffer = new byte[1024];
-            int count = buffer.Length;
+            int count = uploadFile.Length;
             int StartSegment = 0;
             int Timeout = 10;
 
@@ -498,13 +497,13 @@ namespace JaldeTec
                 {
                     if (count >= 1024)
                     {
-                        Array.Copy(buffer, StartSegment * 1024, sendbuffer, 0, 1024);
+                        Array.Copy(uploadFile, StartSegment * 1024, sendbuffer, 0, 1024);
                         socketSndtcpNew.Send(sendbuffer, 1024, SocketFlags.None);
                         count -= 1024;
                     }
                     else
                     {
-                        Array.Copy(buffer, StartSegment * 1024, sendbuffer, 0, count);
+                        Array.Copy(uploadFile, StartSegment * 1024, sendbuffer, 0, count);
                         socketSndtcpNew.Send(sendbuffer, count, SocketFlags.None);
                         count -= count;
                     }
@@ -656,10 +655,9 @@ namespace JaldeTec
                 Console.WriteLine("Connection to cloned endpoint failed");
             }
 
-            byte[] buffer = uploadFile;
             byte[] sendbuffer = new byte[1024];
 
-            int count = buffer.Length;
+            int count = uploadFile.Length;
 
             int StartSegment = 0;
 
@@ -673,13 +671,13 @@ namespace JaldeTec
                 {
                     if (count >= 1024)
                     {
-                        Array.Copy(buffer, StartSegment * 1024, sendbuffer, 0, 1024);
+                        Array.Copy(uploadFile, StartSegment * 1024, sendbuffer, 0, 1024);
                         socketSnd.Send(sendbuffer,1024, SocketFlags.None);
                         count -= 1024;
                     }
                     else
                     {
-                        Array.Copy(buffer, StartSegment * 1024, sendbuffer, 0, count);
+                        Array.Copy(uploadFile, StartSegment * 1024, sendbuffer, 0, count);
                         socketSnd.Send(sendbuffer, count, SocketFlags.None);
                         count -= count;
                     }
