@@ -1149,7 +1149,7 @@ namespace JaldeTec
 
         private void OnCmbNwOpModeChanged(object sender, SelectionChangedEventArgs e)
         {
-            ComboBox comboBoxItem = sender as ComboBox;
+            ComboBox comboBox = sender as ComboBox;
             cbNwConPassEn.Visibility = Visibility.Collapsed;
             lbNwConPassEn.Visibility = Visibility.Collapsed;
             lbNwConPassword.Visibility = Visibility.Collapsed;
@@ -1170,7 +1170,7 @@ namespace JaldeTec
 
             if (editDevice.model == "CM12-NET")
             {
-                if (comboBoxItem.SelectedIndex == 0)
+                if (comboBox.SelectedIndex == 0)
                 {
                     tbNwRemoteHost.Visibility = Visibility.Visible;
                     lbNwRemoteHost.Visibility = Visibility.Visible;
@@ -1182,7 +1182,7 @@ namespace JaldeTec
                     lbExtendedNetSettings.Visibility = Visibility.Visible;
                     gridExtendedNetSettings.Visibility = Visibility.Visible;
                 }
-                else if (comboBoxItem.SelectedIndex == 1)
+                else if (comboBox.SelectedIndex == 1)
                 {
                     tbNwPort.Visibility = Visibility.Visible;
                     lbNwPort.Visibility = Visibility.Visible;
@@ -1195,7 +1195,7 @@ namespace JaldeTec
                     lbExtendedNetSettings.Visibility = Visibility.Visible;
                     gridExtendedNetSettings.Visibility = Visibility.Visible;
                 }
-                else if (comboBoxItem.SelectedIndex == 2)
+                else if (comboBox.SelectedIndex == 2)
                 {
                     tbNwPort.Visibility = Visibility.Visible;
                     lbNwPort.Visibility = Visibility.Visible;
@@ -1203,13 +1203,13 @@ namespace JaldeTec
                     tbNwReconTimer.Visibility = Visibility.Visible;
                     gridReconTimer.Visibility = Visibility.Visible;
                 }
-                else if (comboBoxItem.SelectedIndex == 3)
+                else if (comboBox.SelectedIndex == 3)
                 {
                     lbNwReconTimer.Visibility = Visibility.Visible;
                     tbNwReconTimer.Visibility = Visibility.Visible;
                     gridReconTimer.Visibility = Visibility.Visible;
                 }
-                else if (comboBoxItem.SelectedIndex == 4 || comboBoxItem.SelectedIndex == 5)
+                else if (comboBox.SelectedIndex == 4 || comboBox.SelectedIndex == 5)
                 {
                     tbNwPort.Visibility = Visibility.Visible;
                     lbNwPort.Visibility = Visibility.Visible;
@@ -1219,7 +1219,7 @@ namespace JaldeTec
             {
                 lbExtendedNetSettings.Visibility = Visibility.Visible;
                 gridExtendedNetSettings.Visibility = Visibility.Visible;
-                if (comboBoxItem.SelectedIndex == 0 || comboBoxItem.SelectedIndex == 3)
+                if (comboBox.SelectedIndex == 0 || comboBox.SelectedIndex == 3)
                 {
                     tbNwRemoteHost.Visibility = Visibility.Visible;
                     lbNwRemoteHost.Visibility = Visibility.Visible;
@@ -1229,7 +1229,7 @@ namespace JaldeTec
                     tbNwReconTimer.Visibility = Visibility.Visible;
                     gridReconTimer.Visibility = Visibility.Visible;
                 }
-                else if (comboBoxItem.SelectedIndex == 1)
+                else if (comboBox.SelectedIndex == 1)
                 {
                     tbNwPort.Visibility = Visibility.Visible;
                     lbNwPort.Visibility = Visibility.Visible;
@@ -1240,7 +1240,7 @@ namespace JaldeTec
                     tbNwConPassword.Visibility = Visibility.Visible;
                     cbShowPassword.Visibility = Visibility.Visible;                    
                 }
-                else if (comboBoxItem.SelectedIndex == 2)
+                else if (comboBox.SelectedIndex == 2)
                 {
                     tbNwPort.Visibility = Visibility.Visible;
                     lbNwPort.Visibility = Visibility.Visible;
@@ -1497,8 +1497,8 @@ namespace JaldeTec
         
         private void cmbNwType_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            ComboBox comboBoxItem = sender as ComboBox;
-            if (comboBoxItem.SelectedIndex == 0)
+            ComboBox comboBox = sender as ComboBox;
+            if (comboBox.SelectedIndex == 0)
             {
                 tbNwIp.IsEnabled = true;
                 tbNwGw.IsEnabled = true;
