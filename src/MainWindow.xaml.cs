@@ -157,10 +157,10 @@ namespace JaldeTec
             {
                 try
                 {
-                    Dispatcher.Invoke(DispatcherPriority.Render, (Action)(() =>
+                    Dispatcher.Invoke(DispatcherPriority.Render, () =>
                     {
                         loadingSpinner.Visibility = Visibility.Visible;
-                    }));
+                    });
 
                     ipEndPoint = new IPEndPoint(IPAddress.Parse(searchSettings.searchHost), int.Parse(searchSettings.searchPort));
 
@@ -216,10 +216,10 @@ namespace JaldeTec
                 sw.Start();
                 while (sw.Elapsed < TimeSpan.FromSeconds(2))
                 {
-                    Dispatcher.Invoke(DispatcherPriority.Render, (Action)(() =>
+                    Dispatcher.Invoke(DispatcherPriority.Render, () =>
                     {
                         loadingSpinner.Visibility = Visibility.Visible;
-                    }));
+                    });
                     try
                     {
                         if (searchSettings.searchType == 0 || searchSettings.searchType == 2)
